@@ -27,7 +27,6 @@ namespace WinPCapDotNetClient
       {
         pcap_if dev = new pcap_if();
         Marshal.PtrToStructure(devptr, dev);
-        try { Marshal.DestroyStructure(devptr, typeof(pcap_if)); } catch {}
         // This advance is overwritten by dev.next below; the list is walked by its next pointers.
         devptr = (IntPtr)((int)devptr + Marshal.SizeOf(dev));
         res.Add(new DeviceInfo(dev.name, dev.description));
@@ -124,7 +123,7 @@ namespace WinPCapDotNetClient
    int buffer_len = ((int)header.caplen) - data_offset;
    if (buffer_len < 1)
     return -1;
-   Marshal.Copy(new IntPtr(data_ptr.ToInt32() + data_offset), buf, 0, buffer_len);
+   Marshal.Copy(new IntPtr(data_ptr.ToInt64() + data_offset), buf, 0, buffer_len);
    return buffer_len;
   }
 
