@@ -25,16 +25,19 @@ namespace WinPCapDotNetClient
    }
    public void Reset()
    {
+    // The event and the dictionary are kept and cleared, so a consumer waiting on them is not lost.
     if (this.event_packets_available != null)
-     this.event_packets_available.Close();
-    this.event_packets_available = new EventWaitHandle(false, EventResetMode.AutoReset);
+     this.event_packets_available.Reset();
+    else
+     this.event_packets_available = new EventWaitHandle(false, EventResetMode.AutoReset);
     this.initialized = false;
     if (this.packets != null)
     {
      lock(this.packets)
      packets.Clear();
     }
-    this.packets = new Dictionary<uint, TcpPacket>();
+    else
+     this.packets = new Dictionary<uint, TcpPacket>();
    }
    public void Close()
    {
@@ -72,6 +75,7 @@ namespace WinPCapDotNetClient
     }
    }
    // A retransmission with the same sequence number replaces the earlier copy.
+   lock(this.packets)
    if (!this.packets.ContainsKey(p.SequenceNumber))
    {
     lock(this.packets)
@@ -82,19 +86,25 @@ namespace WinPCapDotNetClient
     lock(this.packets)
     this.packets[p.SequenceNumber] = p;
    }
-   if (this.packets.ContainsKey(this.next_seq))
+   if (this.Contains(this.next_seq))
     this.event_packets_available.Set();
+  }
+
+  private bool Contains(uint seq)
+  {
+   lock(this.packets)
+    return this.packets.ContainsKey(seq);
   }
   
   public TcpPacket GetNextPacket(int timeout)
   {
    TcpPacket packet;
-   if (!this.packets.ContainsKey(this.next_seq))
+   if (!this.Contains(this.next_seq))
    {
     // The event is cleared before waiting so a signal left from an earlier packet does not wake
-    // the wait at once.
+    // the wait at once; the sequence is looked up again after, in case it arrived in between.
     this.event_packets_available.Reset();
-    if (!this.event_packets_available.WaitOne(timeout, false))
+    if (!this.Contains(this.next_seq) && !this.event_packets_available.WaitOne(timeout, false))
      return null;
    }
    lock(this.packets) 
@@ -118,15 +128,16 @@ namespace WinPCapDotNetClient
   public TcpPacket GetNextPacket(int timeout, ref uint packetid)
   {
    TcpPacket packet;
-   if (!this.packets.ContainsKey(packetid))
+   // The named sequence becomes the expected one before waiting, so NewPacket signals its arrival.
+   this.next_seq = packetid;
+   if (!this.Contains(packetid))
    {
     this.event_packets_available.Reset();
-    if (!this.event_packets_available.WaitOne(timeout, false))
+    if (!this.Contains(packetid) && !this.event_packets_available.WaitOne(timeout, false))
      return null;
    }
    lock(this.packets) 
    {
-    this.next_seq = packetid;
     packet = packets[this.next_seq];
     this.packets.Remove(this.next_seq);
     this.next_seq = (uint)((packet.SequenceNumber + packet.Data.Length) & UInt32.MaxValue);

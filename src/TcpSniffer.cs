@@ -67,8 +67,13 @@ namespace WinPCapDotNetClient
     // Gives the capture loop time to see IsRunning false before the thread is aborted.
     Thread.Sleep(500);
    }
-   if (thread != null)
-    this.thread.Abort();
+   Thread old_thread = this.thread;
+   if (old_thread != null)
+   {
+    old_thread.Abort();
+    // Waits for the thread's finally block, which would otherwise clear a capture started after it.
+    old_thread.Join();
+   }
    this.thread = null;
    Reset();
   }

@@ -28,7 +28,7 @@ namespace WinPCapDotNetClient
         pcap_if dev = new pcap_if();
         Marshal.PtrToStructure(devptr, dev);
         // This advance is overwritten by dev.next below; the list is walked by its next pointers.
-        devptr = (IntPtr)((int)devptr + Marshal.SizeOf(dev));
+        devptr = (IntPtr)((long)devptr + Marshal.SizeOf(dev));
         res.Add(new DeviceInfo(dev.name, dev.description));
         if (dev.next == IntPtr.Zero)
           break;
@@ -150,6 +150,9 @@ namespace WinPCapDotNetClient
   [DllImport("wpcap.dll")]
   private static extern int pcap_setfilter(IntPtr device_ptr, IntPtr fp);
 
+  [DllImport("wpcap.dll")]
+  private static extern void pcap_freecode(IntPtr fp);
+
   protected IntPtr device;
   protected string filter;
   [Browsable(false)]
@@ -159,17 +162,24 @@ namespace WinPCapDotNetClient
     get { return this.filter; }
     set
     {
-      // Setting the same filter again is skipped, so nothing is recompiled.
+      // Setting the installed filter again is skipped, so nothing is recompiled.
       if (this.filter == value)
         return;
-      this.filter = value;
-      IntPtr fp = Marshal.AllocCoTaskMem(8);
+      // A bpf_program is a length and a pointer to the compiled code.
+      IntPtr fp = Marshal.AllocCoTaskMem(IntPtr.Size * 2);
       // Compiles with optimization and an all-ones netmask, then installs the program on the open
-      // device.
-      if (pcap_compile(this.Device, fp, this.filter, 1, 0xFFFFFFFF) != 0)
+      // device, which keeps its own copy, so the compiled code and fp are freed after.
+      if (pcap_compile(this.Device, fp, value, 1, 0xFFFFFFFF) != 0)
+      {
+        Marshal.FreeCoTaskMem(fp);
         throw new ApplicationException("pcap_compile error: " + GetError() + "\nFilter: " + value);
-      if (pcap_setfilter(this.Device, fp) != 0)
+      }
+      int res = pcap_setfilter(this.Device, fp);
+      pcap_freecode(fp);
+      Marshal.FreeCoTaskMem(fp);
+      if (res != 0)
         throw new ApplicationException("pcap_setfilter error: " + GetError() + "\nFilter: " + value);
+      this.filter = value;
     }
   }
   

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Xunit;
 
 namespace WinPCapDotNetClient
@@ -110,6 +111,11 @@ namespace WinPCapDotNetClient
    uint id = 700;
    Assert.Equal(700u, queue.GetNextPacket(1000, ref id).SequenceNumber);
    Assert.Equal(704u, id);
+   uint later = 900;
+   new Thread(delegate() { Thread.Sleep(100); queue.NewPacket(Packet(TcpPacket.FLAG_ACK, 900, 0)); }).Start();
+   Assert.Equal(900u, queue.GetNextPacket(2000, ref later).SequenceNumber);
+   new Thread(delegate() { Thread.Sleep(100); queue.Reset(); queue.NewPacket(Packet(TcpPacket.FLAG_ACK, 800, 0)); }).Start();
+   Assert.Equal(800u, queue.GetNextPacket(2000).SequenceNumber);
   }
  }
 }
