@@ -162,7 +162,7 @@ namespace WinPCapDotNetClient
     get { return this.filter; }
     set
     {
-      // Setting the installed filter again is skipped, so nothing is recompiled.
+      // Setting the same filter again is skipped, so nothing is recompiled.
       if (this.filter == value)
         return;
       // A bpf_program is a length and a pointer to the compiled code.
