@@ -103,15 +103,15 @@ namespace WinPCapDotNetClient
       Thread.Sleep(this.read_sleep);
       continue;
      }
-     TcpPacket gp = new TcpPacket();
-     int size = gp.Parse(buf, len);
+     TcpPacket packet = new TcpPacket();
+     int size = packet.Parse(buf, len);
      // A frame that does not parse ends the loop and is reported through OnError.
      if (size < 1)
       throw new ApplicationException("Invalid TCP packet received");
      
      // A reset ends the tracked connection: listeners are told, the queue is cleared and the
      // default filter restored.
-     if ((gp.Flags & TcpPacket.FLAG_RST) != 0)
+     if ((packet.Flags & TcpPacket.FLAG_RST) != 0)
      {
       if (OnDisconnect != null)
        OnDisconnect();
@@ -122,10 +122,10 @@ namespace WinPCapDotNetClient
      // After a Reset, the first packet captured picks the connection the filter narrows to.
      if (this.default_filter_applied)
      {
-      FilterSingle(gp);
+      FilterSingle(packet);
       this.default_filter_applied = false;
      }
-     this.queue.NewPacket(gp);
+     this.queue.NewPacket(packet);
       
      }
     }    
@@ -157,39 +157,39 @@ namespace WinPCapDotNetClient
    return this.queue.GetNextPacket(timeout, ref packetid);
   }
   
-  public void FilterSingle(TcpPacket gp)
+  public void FilterSingle(TcpPacket packet)
   {
-   FilterSingle(gp, false, false);
+   FilterSingle(packet, false, false);
   }
-  public void FilterSingle(TcpPacket gp, bool withclient)
+  public void FilterSingle(TcpPacket packet, bool withclient)
   {
-   FilterSingle(gp, withclient, false);
+   FilterSingle(packet, withclient, false);
   }
   /// <summary>
-  /// black matches packets in the direction of gp, red the reverse; withclient takes both and
-  /// overrides outgoing.
+  /// forward matches packets going the way packet went, reverse those coming back; withclient takes
+  /// both and overrides outgoing.
   /// </summary>
-  public void FilterSingle(TcpPacket gp, bool withclient, bool outgoing)
+  public void FilterSingle(TcpPacket packet, bool withclient, bool outgoing)
   {
    if (!this.pcap.WinPCapInstalled)
     return;
    System.Text.StringBuilder sb = new System.Text.StringBuilder("tcp");
-   System.Text.StringBuilder black = new System.Text.StringBuilder("");
-   System.Text.StringBuilder red = new System.Text.StringBuilder("");
+   System.Text.StringBuilder forward = new System.Text.StringBuilder("");
+   System.Text.StringBuilder reverse = new System.Text.StringBuilder("");
    
-   black.AppendFormat("(src port {0}) && (src host {1}) && (dst port {2}) && (dst host {3})", gp.SourcePort, gp.SourceIP, gp.DestinationPort, gp.DestinationIP);
-   red.AppendFormat("(dst port {0}) && (dst host {1}) && (src port {2}) && (src host {3})", gp.SourcePort, gp.SourceIP, gp.DestinationPort, gp.DestinationIP);
+   forward.AppendFormat("(src port {0}) && (src host {1}) && (dst port {2}) && (dst host {3})", packet.SourcePort, packet.SourceIP, packet.DestinationPort, packet.DestinationIP);
+   reverse.AppendFormat("(dst port {0}) && (dst host {1}) && (src port {2}) && (src host {3})", packet.SourcePort, packet.SourceIP, packet.DestinationPort, packet.DestinationIP);
    if (withclient)
    {
-    sb.AppendFormat(" && (({0}) || ({1}))", black.ToString(), red.ToString());
+    sb.AppendFormat(" && (({0}) || ({1}))", forward.ToString(), reverse.ToString());
    }
    else if (outgoing)
    {
-    sb.AppendFormat(" && {0}", red.ToString());
+    sb.AppendFormat(" && {0}", reverse.ToString());
    }
    else
    {
-    sb.AppendFormat(" && {0}", black.ToString());
+    sb.AppendFormat(" && {0}", forward.ToString());
    }
    this.pcap.Filter = sb.ToString();
    // Clears the flag so the capture loop does not replace this filter with one built from its next
@@ -197,9 +197,9 @@ namespace WinPCapDotNetClient
    this.default_filter_applied = false;
   }
   
-  public void FilterSingleOut(TcpPacket gp)
+  public void FilterSingleOut(TcpPacket packet)
   {
-   FilterSingle(gp, false, true);
+   FilterSingle(packet, false, true);
   }
  }
 }
