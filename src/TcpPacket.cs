@@ -89,20 +89,20 @@ namespace  WinPCapDotNetClient
    // Parse all the data
    // First, get the IP addresses
    
-   byte[] tcp_header = new byte[4];
+   byte[] address = new byte[4];
    // Source address is at IPv4 bytes 12-15, destination at 16-19, both in network order as
    // IPAddress expects.
-   tcp_header[0] = packet[12];
-   tcp_header[1] = packet[12 + 1];
-   tcp_header[2] = packet[12 + 2];
-   tcp_header[3] = packet[12 + 3];
-   SourceIP = new IPAddress(tcp_header);
-   tcp_header = new byte[4];
-   tcp_header[0] = packet[16];
-   tcp_header[1] = packet[16 + 1];
-   tcp_header[2] = packet[16 + 2];
-   tcp_header[3] = packet[16 + 3];
-   DestinationIP = new IPAddress(tcp_header);
+   address[0] = packet[12];
+   address[1] = packet[12 + 1];
+   address[2] = packet[12 + 2];
+   address[3] = packet[12 + 3];
+   SourceIP = new IPAddress(address);
+   address = new byte[4];
+   address[0] = packet[16];
+   address[1] = packet[16 + 1];
+   address[2] = packet[16 + 2];
+   address[3] = packet[16 + 3];
+   DestinationIP = new IPAddress(address);
    // Ports and sequence numbers are big-endian; e.g. bytes 0x01 0xBB give port 443.
    SourcePort = (packet[ip4_header_len] << 8) + packet[ip4_header_len + 1];
    DestinationPort = (packet[ip4_header_len + 2] << 8) + packet[ip4_header_len + 3];
