@@ -78,12 +78,10 @@ namespace WinPCapDotNetClient
    lock(this.packets)
    if (!this.packets.ContainsKey(p.SequenceNumber))
    {
-    lock(this.packets)
     this.packets.Add(p.SequenceNumber, p);
    }
    else
    {
-    lock(this.packets)
     this.packets[p.SequenceNumber] = p;
    }
    if (this.Contains(this.next_seq))
